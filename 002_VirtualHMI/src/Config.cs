@@ -24,7 +24,7 @@ namespace VirtualHMI
 
         public static void ReadConfig()
         {
-            Configuration oConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.Configuration oConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             // There is no fallback for this key; a missing key makes the indexer return null and
             // .Value throws.
             ComPort = oConfig.AppSettings.Settings["ComPort"].Value;
@@ -93,7 +93,7 @@ namespace VirtualHMI
         /// </summary>
         public static void WriteConfig()
         {
-            Configuration oConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.Configuration oConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             oConfig.AppSettings.Settings.Remove("ComPort");
             oConfig.AppSettings.Settings.Add("ComPort", ComPort);
             oConfig.AppSettings.Settings.Remove("Baudrate");

@@ -64,8 +64,7 @@ namespace VirtualHMI
 
         private void labelName_DoubleClick(object sender, EventArgs e)
         {
-            if (!isEditable)
-                ((MainForm)this.ParentForm).ClickItem();
+            ((MainForm)this.ParentForm).ClickItem();
         }
 
         private void labelName_Click(object sender, EventArgs e)

@@ -148,7 +148,7 @@ public class RegValueItem : MenuItem
 
 	private void labelName_DoubleClick(object sender, System.EventArgs e)
 	{
-		if(!isEditable) ((MainForm)ParentForm).ClickItem();
+		((MainForm)ParentForm).ClickItem();
 	}
 
 	private void numericUpDownValue_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)

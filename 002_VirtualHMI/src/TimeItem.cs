@@ -81,7 +81,7 @@ public class TimeItem : MenuItem
 
 	private void labelName_DoubleClick(object sender, System.EventArgs e)
 	{
-		if(!isEditable)((MainForm)ParentForm).ClickItem();
+		((MainForm)ParentForm).ClickItem();
 	}
 
 	private void labelName_Click(object sender, System.EventArgs e)
