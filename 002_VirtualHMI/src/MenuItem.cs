@@ -73,7 +73,7 @@ namespace VirtualHMI
         /// <summary>
         /// Builds the row for the record at index and moves index past it, reading it as the
         /// row's own Update reads a list record (a password prompt as an edit-form record). The
-        /// row is returned ready to edit.
+        /// row is returned ready to edit when the record holds what editing needs.
         /// </summary>
         public static MenuItem Parse(byte[] buff, ref int index)
         {
@@ -102,7 +102,9 @@ namespace VirtualHMI
                     mi = new TextItem(name, t);
                     break;
             }
-            mi.IsEditable = true;
+            // A register without its limits (a list record for DeviceVersion 0) cannot be edited.
+            if (!(mi is RegValueItem) || t == 32 || DeviceVersion > 0)
+                mi.IsEditable = true;
             return mi;
         }
 
