@@ -46,6 +46,17 @@ namespace Tests
             return new byte[] { 0, invokeId, 0, 0, 0, (byte)frame.Length }.Concat(frame).ToArray();
         }
 
+        /// <summary>Sends Frame through Connection and returns what the peer received.</summary>
+        private static byte[] SendToPeer(byte[] buff, byte invokeId, Socket peer, out EndPoint from)
+        {
+            Frame.CopyTo(buff, 0);
+            Assert.True(Connection.Send(buff, Frame.Length, invokeId));
+            byte[] got = new byte[1500];
+            from = new IPEndPoint(IPAddress.Any, 0);
+            int n = peer.ReceiveFrom(got, ref from);
+            return got.Take(n).ToArray();
+        }
+
         [Fact]
         public void ConfigurationIsWrittenAndReadBackWithAMarkedDevice()
         {
@@ -109,13 +120,9 @@ namespace Tests
             try
             {
                 byte[] buff = new byte[2048];
-                Frame.CopyTo(buff, 0);
-                Assert.True(Connection.Send(buff, Frame.Length, 4));
-                byte[] got = new byte[64];
-                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                int n = peer.ReceiveFrom(got, ref from);
+                EndPoint from;
                 byte[] expected = encapsulation ? WithCrc(Frame) : Header(4, Frame);
-                Assert.Equal(expected, got.Take(n));
+                Assert.Equal(expected, SendToPeer(buff, 4, peer, out from));
 
                 byte[] reply = { 1, 0x11, 7 };
                 if (encapsulation)
@@ -167,14 +174,11 @@ namespace Tests
             {
                 Assert.True(Connection.ComOpen(false));
                 byte[] buff = new byte[2048];
-                Frame.CopyTo(buff, 0);
-                Assert.True(Connection.Send(buff, Frame.Length, 6));
-                byte[] pdu = new byte[1500];
-                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                int n = peer.ReceiveFrom(pdu, ref from);
+                EndPoint from;
+                byte[] pdu = SendToPeer(buff, 6, peer, out from);
                 byte[] got = new byte[64];
                 byte id = 0;
-                Assert.Equal(Frame.Length + 2, BACnetPrivateTransfer.DecodePrivateTransfer(pdu, n, ref got, ref id));
+                Assert.Equal(Frame.Length + 2, BACnetPrivateTransfer.DecodePrivateTransfer(pdu, pdu.Length, ref got, ref id));
                 Assert.Equal(6, id);
 
                 foreach (byte invokeId in new byte[] { 5, 6 })   // the ACK of another request is skipped

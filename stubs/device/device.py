@@ -266,11 +266,7 @@ def serve_stream(conn, header):
             conn.sendall(reply)
 
 
-def tcp_server(host, port, header):
-    srv = socket.socket()
-    srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    srv.bind((host, port))
-    srv.listen(4)
+def tcp_server(srv, header):
     while True:
         conn, _ = srv.accept()
         threading.Thread(target=serve_stream, args=(conn, header), daemon=True).start()
@@ -287,9 +283,7 @@ def tcp_client(target, header):
         time.sleep(0.1)
 
 
-def udp(host, port, header):
-    sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-    sock.bind((host, port))
+def udp(sock, header):
     while True:
         data, peer = sock.recvfrom(4096)
         reply = answer_header(data) if header else answer(data)
@@ -302,11 +296,9 @@ def ack(invoke, service, body):
     return bytes([0x81, 0x0A, (len(apdu) + 4) >> 8, (len(apdu) + 4) & 0xFF]) + apdu
 
 
-def bacnet(host, port, instance):
+def bacnet(sock, instance):
     texts = {77: devices[min(devices)].name, 44: '2.5', 70: 'HMI stand-in', 12: '1.0',
              28: 'stand-in controller on loopback'}
-    sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-    sock.bind((host, port))
     oid = (8 << 22 | instance).to_bytes(4, 'big')
     while True:
         pdu, peer = sock.recvfrom(1500)
@@ -338,6 +330,12 @@ def bacnet(host, port, instance):
                 sock.sendto(ack(apdu[2], 18, b'\x09\x00\x19\x01\x2e\x65' + n + reply + b'\x2f'), peer)
 
 
+def datagram(host, port):
+    sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+    sock.bind((host, port))
+    return sock
+
+
 def main():
     ap = argparse.ArgumentParser(description='controller stand-in')
     ap.add_argument('addresses', nargs='+', type=int)
@@ -352,13 +350,17 @@ def main():
         devices[addr] = Device(addr)
     jobs = []
     if a.tcp_server:
-        jobs.append((tcp_server, (a.host, a.tcp_server, a.header)))
+        srv = socket.socket()
+        srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+        srv.bind((a.host, a.tcp_server))
+        srv.listen(4)
+        jobs.append((tcp_server, (srv, a.header)))
     if a.tcp_client:
         jobs.append((tcp_client, (a.tcp_client, a.header)))
     if a.udp:
-        jobs.append((udp, (a.host, a.udp, a.header)))
+        jobs.append((udp, (datagram(a.host, a.udp), a.header)))
     if a.bacnet:
-        jobs.append((bacnet, (a.host, a.bacnet, 1000 + a.addresses[0])))
+        jobs.append((bacnet, (datagram(a.host, a.bacnet), 1000 + a.addresses[0])))
     for fn, args in jobs:
         threading.Thread(target=fn, args=args, daemon=True).start()
     print('ready', flush=True)
