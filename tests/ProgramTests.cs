@@ -269,9 +269,19 @@ namespace Tests
             Assert.False(prompt.IsEditable);
             Assert.True(Wait(() => DeviceLog().Contains("wrong password")));
             Assert.True(Wait(() => prompt.IsEditable));               // asked again
+            Assert.True(Wait(() => Rows().Length == 7));               // then the list is back
+            DoubleClick(Row("Code"));
+            prompt = Row("Password");
+            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
             SetValue(prompt, 1234);
             DoubleClick(prompt);
-            Assert.True(Wait(() => DeviceLog().Contains("password accepted")));
+            MenuItem code = null;
+            Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
+            Assert.Equal(99m, Ui(() => ((NumericUpDown)code.Controls.Find("numericUpDownValue", true)[0]).Maximum));
+            SetValue(code, 42);
+            DoubleClick(code);
+            Assert.True(Wait(() => DeviceLog().Contains("Code = 42")));
+            Assert.True(Wait(() => Rows().Length == 7 && Value(Row("Code")) == 42));
         }
 
         [Fact]

@@ -655,7 +655,10 @@ namespace VirtualHMI
                             else if ((buff[1] & 0x0F) == 3)
                             {
                                 //1 item menu
-                                if (chg || length != this.Menu.Count)
+                                // A list of another length is built anew, and the form must list
+                                // the new rows too.
+                                bool rebuild = chg || length != this.Menu.Count;
+                                if (rebuild)
                                 {
                                     this.Menu.Clear();
                                     for (int j = 0; j < length; j++)
@@ -672,7 +675,7 @@ namespace VirtualHMI
                                         mi.Update(buff, ref idx, false);
                                     }
                                 }
-                                form.Invoke(update, new object[] { (bool)chg });
+                                form.Invoke(update, new object[] { (bool)rebuild });
                                 if (change == chg)
                                     change = false;
                             }
