@@ -260,7 +260,7 @@ namespace Communication
                     try
                     {
                         if (lowSpeed)
-                            found = open(trySerialPort, 9600, Configuration.Current.SerialTimeout);
+                            found = open(trySerialPort, 9600u, Configuration.Current.SerialTimeout);
                         else
                             found = open(trySerialPort, BoudrateConst.Boudrate[Configuration.Current.SerialSpeed],
                                 Configuration.Current.SerialTimeout);
@@ -332,7 +332,7 @@ namespace Communication
                         // lowSpeed forces 9600 baud. Otherwise SerialSpeed indexes
                         // BoudrateConst.Boudrate and must lie within 0..12.
                         if (lowSpeed)
-                            result = open(serialPort, 9600, Configuration.Current.SerialTimeout);
+                            result = open(serialPort, 9600u, Configuration.Current.SerialTimeout);
                         else
                             result = open(serialPort, BoudrateConst.Boudrate[Configuration.Current.SerialSpeed],
                                 Configuration.Current.SerialTimeout);
