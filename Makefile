@@ -14,7 +14,7 @@ stubs/ftd2xx/libFTD2XX.so: stubs/ftd2xx/ftd2xx.c
 	gcc -shared -fPIC -O2 -o $@ $<
 
 test: build
-	cd tests/bin/Debug/net48 && $(MONO_ENV) xvfb-run -a mono $(XUNIT) Tests.dll
+	cd tests/bin/Debug/net48 && $(MONO_ENV) xvfb-run -a mono $(XUNIT) Tests.dll -noshadow
 
 run: build
 	python3 stubs/device/device.py 1 2 --tcp-server 502 & \
