@@ -229,12 +229,12 @@ namespace VirtualHMI
             // 
             // tableLayoutPanel
             // 
+            this.tableLayoutPanel.AutoSize = true;
             this.tableLayoutPanel.ColumnCount = 2;
             this.tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 130F));
             this.tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             this.tableLayoutPanel.Dock = System.Windows.Forms.DockStyle.Top;
             this.tableLayoutPanel.Name = "tableLayoutPanel";
-            this.tableLayoutPanel.Size = new System.Drawing.Size(520, 420);
             this.comboBoxComMode.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.comboBoxComMode.Name = "comboBoxComMode";
             this.comboBoxSerialPort.Name = "comboBoxSerialPort";
@@ -309,14 +309,14 @@ namespace VirtualHMI
             // 
             this.AcceptButton = this.buttonOK;
             this.CancelButton = this.buttonCancel;
-            this.ClientSize = new System.Drawing.Size(520, 640);
+            this.ClientSize = new System.Drawing.Size(520, 600);
             this.Controls.Add(this.listViewDevices);
             this.Controls.Add(this.buttonFind);
             this.Controls.Add(this.buttonOK);
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.tableLayoutPanel);
             this.Name = "SettingsForm";
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Connection settings";
             this.ResumeLayout(false);
         }
