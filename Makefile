@@ -17,8 +17,8 @@ test: build
 	cd tests/bin/Debug/net48 && $(MONO_ENV) xvfb-run -a mono $(XUNIT) Tests.dll -noshadow
 
 run: build
-	python3 stubs/device/device.py 1 2 --tcp-server 502 & \
-	socat pty,link=/dev/ttyS9,rawer tcp:127.0.0.1:502 & \
-	cd $(OUT) && $(MONO_ENV) mono VirtualHMI.exe; kill %1 %2
+	python3 stubs/device/device.py 1 2 --tcp-server 502 & dev=$$!; sleep 1; \
+	socat pty,link=/dev/ttyS9,rawer tcp:127.0.0.1:502 & line=$$!; \
+	cd $(OUT) && $(MONO_ENV) mono VirtualHMI.exe; kill $$dev $$line
 
 .PHONY: build test run
