@@ -274,7 +274,7 @@ namespace Tests
             prompt = Row("Password");
             Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
             SetValue(prompt, 1234);
-            DoubleClick(prompt);
+            Ui(() => form.ClickItem());                                // Enter in the prompt's box
             MenuItem code = null;
             Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
             Assert.Equal(99m, Ui(() => ((NumericUpDown)code.Controls.Find("numericUpDownValue", true)[0]).Maximum));

@@ -65,7 +65,7 @@ namespace Tests
             Assert.Equal("STANDIN 1", Identify());
             Assert.True(Connection.ComOpen(true));                     // 9600
             Assert.Equal("STANDIN 1", Identify());
-            Assert.True(Connection.SerialComOpen(4));                  // 19200
+            Assert.True(Connection.SerialComOpen(5));                  // 28800, no termios constant
             Assert.Equal("STANDIN 1", Identify());
         }
 

@@ -59,6 +59,8 @@ namespace VirtualHMI
             if (change)
             {
                 this.panelMenu.Controls.Clear();
+                // The rows are new objects, so the selection moves to the first of them.
+                this.selectedItem = commThread.Menu.Count > 0 ? (MenuItem)commThread.Menu[0] : null;
                 // Rows docked top stack upwards, so the last row goes in first.
                 for (int i = commThread.Menu.Count - 1; i >= 0; i--)
                 {
