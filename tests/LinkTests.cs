@@ -96,6 +96,7 @@ namespace Tests
         [Theory]
         [InlineData(TCPUDPModeType.TCP_Client, true)]
         [InlineData(TCPUDPModeType.TCP_Client, false)]
+        [InlineData(TCPUDPModeType.TCP_Server, false)]
         [InlineData(TCPUDPModeType.UDP, true)]
         [InlineData(TCPUDPModeType.UDP, false)]
         public void TcpAndUdpFramesWithAndWithoutEncapsulation(TCPUDPModeType mode, bool encapsulation)
@@ -108,6 +109,12 @@ namespace Tests
             {
                 peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 peer.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+                Assert.True(Connection.ComOpen(false));
+            }
+            else if (mode == TCPUDPModeType.TCP_Server)
+            {
+                peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); peer.Connect("127.0.0.1", port); });
                 Assert.True(Connection.ComOpen(false));
             }
             else
@@ -150,6 +157,12 @@ namespace Tests
                     byte id = 0;
                     Assert.Equal(3, Connection.Receive(ref buff, ref id));
                     Assert.Equal(11, id);
+                }
+                if (!encapsulation)
+                {  // a frame of another invoke id is no reply, even when the settle wait ends past the timeout
+                    Connection.SetInterval(400);
+                    ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(200); peer.SendTo(Header(3, reply), from); });
+                    Assert.Equal(0, Connection.Receive(ref buff, 4));
                 }
             }
             finally

@@ -254,6 +254,20 @@ namespace Tests
             Assert.True(Wait(() => DeviceLog().Contains("Delay = 45")));
             Click("buttonBack");
             Assert.True(Wait(() => DeviceLog().EndsWith("Delay = 30\n")));
+
+            // A change made while a refused one is still being answered is written too.
+            MenuItem setpoint = Edit("Setpoint");
+            bool once = false;
+            Ui(() => Find<Label>(form, "labelLog").TextChanged += (s, e) =>
+            {
+                if (!once && ((Label)s).Text == "Illegal value")
+                {
+                    once = true;
+                    ((NumericUpDown)setpoint.Controls.Find("numericUpDownValue", true)[0]).Value = 12.5m;
+                }
+            });
+            SetValue(setpoint, 4.3m);
+            Assert.True(Wait(() => DeviceLog().Contains("Setpoint = 3200")));
         }
 
         [Fact]
@@ -282,6 +296,20 @@ namespace Tests
             DoubleClick(code);
             Assert.True(Wait(() => DeviceLog().Contains("Code = 42")));
             Assert.True(Wait(() => Rows().Length == 7 && Value(Row("Code")) == 42));
+
+            // With Change immediately, a write after the item has locked again is answered with
+            // the prompt, which is shown.
+            DoubleClick(Row("Code"));
+            prompt = Row("Password");
+            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
+            SetValue(prompt, 1234);
+            Ui(() => form.ClickItem());
+            Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
+            Ui(() => Find<CheckBox>(form, "checkBoxImmediately").Checked = true);
+            SetValue(code, 43);
+            Assert.True(Wait(() => DeviceLog().Contains("Code = 43")));
+            SetValue(code, 44);
+            Assert.True(Wait(() => Rows().Length == 1 && Name(Rows()[0]).StartsWith("Password")));
         }
 
         [Fact]
@@ -297,6 +325,7 @@ namespace Tests
             DoubleClick(Row("Alarms History"));
             Assert.True(Wait(() => Rows().Length == 1 && Name(Rows()[0]).EndsWith(" High pressure")));
             Assert.Matches(@"^\d\d\.\d\d\.\d\d \d\d:\d\d ", Name(Rows()[0]));
+            DoubleClick(Rows()[0]);                                    // a past alarm has no action
             Click("buttonBack");
             Assert.True(Wait(() => Rows().Length == 2));
             Click("buttonBack");

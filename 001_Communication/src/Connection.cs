@@ -729,10 +729,12 @@ namespace Communication
                         } while (invId != invokeId && (Environment.TickCount - currentTick) < Delay);
                         if (!encapsulation)
                         {  //decapsulate received frame
-                            // The header is accepted only when bytes 2 and 3 are zero and bytes
-                            // 4..5 (big-endian) equal the remaining length. Example: 14 bytes with
-                            // 0x0008 give 8 payload bytes, moved to the start of buff.
-                            if (tnum > 7 && buff[2] == 0 && buff[3] == 0 &&
+                            // The header is accepted only when it carries the invoke ID (a frame
+                            // of another ID can end the wait once Delay has run out), bytes 2 and 3
+                            // are zero and bytes 4..5 (big-endian) equal the remaining length.
+                            // Example: 14 bytes with 0x0008 give 8 payload bytes, moved to the
+                            // start of buff.
+                            if (invId == invokeId && tnum > 7 && buff[2] == 0 && buff[3] == 0 &&
                                 ((tnum - 6) == (buff[4] << 8 | buff[5])))
                             {
                                 for (int i = 0; i < tnum - 6; i++)

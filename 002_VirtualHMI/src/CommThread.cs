@@ -796,8 +796,9 @@ namespace VirtualHMI
                     {
                         if (sendRequest)
                         {
-                            sendCom();
+                            // Cleared first, so a write queued while this one is sent goes next.
                             sendRequest = false;
+                            sendCom();
                         }
                         Thread.Sleep(10);
                     } while ((int)(DateTime.Now - time).TotalMilliseconds < Configuration.Current.ComInterval * 1000);
@@ -815,6 +816,9 @@ namespace VirtualHMI
         /// </summary>
         public void ClickItem(MenuItem mi)
         {
+            // A past alarm in the history has no action and no submenu.
+            if (isAlarmMenu == 2)
+                return;
             if (isAlarmMenu == 1)
             {
                 if (mi.AlNo == 255)
@@ -1000,14 +1004,16 @@ namespace VirtualHMI
                 this.change = true;
                 return;
             }
+            // The UI may queue the next write meanwhile; this one is sent from its own reference.
+            byte[] send_buff = this.send_buff;
             if (Configuration.Current.WorkAsSimple)
                 buff[1] = 102;
             else
                 buff[1] = 118;
             buff[2] = set_type;
-            for (int i = 0; i < this.send_buff.Length; i++)
+            for (int i = 0; i < send_buff.Length; i++)
             {
-                buff[3 + i] = this.send_buff[i];
+                buff[3 + i] = send_buff[i];
             }
 
             int err = 0;
@@ -1020,7 +1026,7 @@ namespace VirtualHMI
                 int param;
                 try
                 {
-                    Connection.Send(buff, this.send_buff.Length + 3, seq);
+                    Connection.Send(buff, send_buff.Length + 3, seq);
                     param = Connection.Receive(ref buff2, seq);
                 }
                 catch (Exception)
@@ -1062,14 +1068,14 @@ namespace VirtualHMI
             }
             else if ((buff2[1] & 0x0f) == 3)
             {
-                // idx is read from the request buffer, not from the reply in buff2, so it holds
-                // set_type, not a reply length.
-                byte idx = buff[2];
+                // The reply carries a menu: a count of 0xFF is one item in edit form, such as the
+                // password prompt of an item that has locked again.
+                byte idx = buff2[2];
                 int i = 3;
                 if (idx == 0xff)
                 {
                     Menu.Clear();
-                    MenuItem mi = MenuItem.Parse(buff, ref i);
+                    MenuItem mi = MenuItem.Parse(buff2, ref i);
                     Menu.Add(mi);
                     form.Invoke(update, new object[] { (bool)true });
                     this.change = false;

@@ -695,9 +695,10 @@ namespace VirtualHMI
                     {
                         if (sendRequest == true)
                         {
+                            // Cleared first, so a request queued while this one is sent goes next.
+                            sendRequest = false;
                             //send to device. if error repeat max 3, if error then device has been stopped
                             sendCom();
-                            sendRequest = false;
                         }
                         Thread.Sleep(10);
                         DateTime end_t = DateTime.Now;
@@ -720,6 +721,9 @@ namespace VirtualHMI
         /// </summary>
         public void ClickItem(MenuItem mi)
         {
+            // A past alarm in the history has no action and no submenu.
+            if (isAlarmMenu == 2)
+                return;
             if (isAlarmMenu == 1)
             {
                 // AlNo 255 marks the "Alarms History" entry.
@@ -877,6 +881,8 @@ namespace VirtualHMI
                 rec[1] = (byte)'v';//118;
             // Frame layout: address, command, set_type, then the value bytes from SendValue.
             rec[2] = set_type;
+            // The UI may queue the next request meanwhile; this one is sent from its own reference.
+            byte[] send_buff = this.send_buff;
             for (int n = 0; n < send_buff.Length; n++)
                 rec[3 + n] = send_buff[n];
             error_count = 0;
@@ -918,13 +924,13 @@ namespace VirtualHMI
             //new refrigeration.
             else if ((rec_buff[1] & 0x0f) == 3)
             {
-                // This reads the request buffer, not the reply: rec[2] is set_type.
-                int count = rec[2];
+                // The reply carries the menu, here one item in edit form.
+                int count = rec_buff[2];
                 int ptr2 = 3;
                 if (count == 255) //edit on mode
                 {
                     Menu.Clear();
-                    MenuItem mi_pass = MenuItem.Parse(rec, ref ptr2);
+                    MenuItem mi_pass = MenuItem.Parse(rec_buff, ref ptr2);
                     Menu.Add(mi_pass);
 
                     form.Invoke(update, new object[1] { true });

@@ -114,10 +114,11 @@ namespace VirtualHMI
 		//-----------------------------------------------------------------------------------------------
 		public static bool Open(string port,string localAddr,string remoteAddr, int IPport,bool isServer,uint boudrate,int delay)
 		{
+			// The link open until now is closed under its own transport name.
+			Close();
 			Port = port;
 			IsServer = isServer;
 			Delay = delay;
-			Close();
 			
 			// "USB", "TCP" and "UDP" are reserved names; any other string is taken as a serial
 			// port name.
@@ -364,9 +365,10 @@ namespace VirtualHMI
 						// sender.
 						resul = (uint)socket.ReceiveFrom(buff,ref endPointRemote);
 					}
-					catch(Exception e)
+					catch(SocketException)
 					{
-						throw e;
+						// No datagram within the receive timeout.
+						return 0;
 					}
 				}
 				else return 0;

@@ -5,8 +5,8 @@ It answers the frames of shared/protocol.md with the record layouts written in
 002_VirtualHMI/src/MenuItem.cs, from values it holds and changes: identification,
 temperature writes, alarm state, a menu tree (a submenu, a menu sent in two parts,
 fixed point, decimal and hex registers with limits, an enum, a time, a day and an
-item behind the password 1234), current alarms and their history, and logs of what
-it did. Every device address on the command line is its own device on one bus.
+item behind the password 1234, whose prompt answers a read or a write until the
+password is given), current alarms and their history, and logs of what it did. Every device address on the command line is its own device on one bus.
 
   device.py [--tcp-server PORT] [--tcp-client HOST:PORT] [--udp PORT] [--bacnet PORT]
             [--host ADDR] [--header] ADDRESS...
@@ -197,7 +197,9 @@ class Device:
             self.unlocked = tuple(path)
             self.note('password accepted')
             return bytes([fn, kind])
-        if node.readonly or (node.protected and self.unlocked != tuple(path)):
+        if node.protected and self.unlocked != tuple(path):
+            return self.menu(fn, path)                      # locked: answered with the password prompt
+        if node.readonly:
             return bytes([fn | 0x80, 4])
         if node.kind == 'time':
             v = [unbcd(b) for b in value[:3]]
