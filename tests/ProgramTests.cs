@@ -270,27 +270,38 @@ namespace Tests
             Assert.True(Wait(() => DeviceLog().Contains("Setpoint = 3200")));
         }
 
+        /// <summary>Opens the protected Code item, which first asks for the password.</summary>
+        private MenuItem Prompt()
+        {
+            DoubleClick(Row("Code"));
+            MenuItem prompt = Row("Password");
+            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
+            return prompt;
+        }
+
+        /// <summary>Gives the right password and returns the Code row, open for editing.</summary>
+        private MenuItem Unlock()
+        {
+            SetValue(Prompt(), 1234);
+            Ui(() => form.ClickItem());                                // Enter in the prompt's box
+            MenuItem code = null;
+            Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
+            return code;
+        }
+
         [Fact]
         public void P7_PasswordAsksAgainUntilRight()
         {
             Start();
             DoubleClick(Row("Settings"));
-            DoubleClick(Row("Code"));
-            MenuItem prompt = Row("Password");
-            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
+            MenuItem prompt = Prompt();
             SetValue(prompt, 1111);
             DoubleClick(prompt);
             Assert.False(prompt.IsEditable);
             Assert.True(Wait(() => DeviceLog().Contains("wrong password")));
             Assert.True(Wait(() => prompt.IsEditable));               // asked again
             Assert.True(Wait(() => Rows().Length == 7));               // then the list is back
-            DoubleClick(Row("Code"));
-            prompt = Row("Password");
-            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
-            SetValue(prompt, 1234);
-            Ui(() => form.ClickItem());                                // Enter in the prompt's box
-            MenuItem code = null;
-            Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
+            MenuItem code = Unlock();
             Assert.Equal(99m, Ui(() => ((NumericUpDown)code.Controls.Find("numericUpDownValue", true)[0]).Maximum));
             SetValue(code, 42);
             DoubleClick(code);
@@ -299,12 +310,7 @@ namespace Tests
 
             // With Change immediately, a write after the item has locked again is answered with
             // the prompt, which is shown.
-            DoubleClick(Row("Code"));
-            prompt = Row("Password");
-            Assert.True(Wait(() => Rows().Length == 1 && prompt.IsEditable));
-            SetValue(prompt, 1234);
-            Ui(() => form.ClickItem());
-            Assert.True(Wait(() => (code = Rows().FirstOrDefault(r => Name(r) == "Code (RCod)" && r.IsEditable)) != null));
+            code = Unlock();
             Ui(() => Find<CheckBox>(form, "checkBoxImmediately").Checked = true);
             SetValue(code, 43);
             Assert.True(Wait(() => DeviceLog().Contains("Code = 43")));

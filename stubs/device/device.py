@@ -6,7 +6,8 @@ It answers the frames of shared/protocol.md with the record layouts written in
 temperature writes, alarm state, a menu tree (a submenu, a menu sent in two parts,
 fixed point, decimal and hex registers with limits, an enum, a time, a day and an
 item behind the password 1234, whose prompt answers a read or a write until the
-password is given), current alarms and their history, and logs of what it did. Every device address on the command line is its own device on one bus.
+password is given), current alarms and their history, and logs of what it did.
+Every device address on the command line is its own device on one bus.
 
   device.py [--tcp-server PORT] [--tcp-client HOST:PORT] [--udp PORT] [--bacnet PORT]
             [--host ADDR] [--header] ADDRESS...
