@@ -37,20 +37,20 @@ namespace Communication
         [DllImport("FTD2XX.dll", EntryPoint = "FT_GetStatus")]
         private static extern FT_STATUS FT_GetStatus(uint ftHandle, ref uint lpdwAmountInRxQueue, ref uint lpdwAmountInTxQueue, ref uint lpdwEventStatus);
 
-        private const byte FT_BITS_8 = (byte)8;
-        private const byte FT_BITS_7 = (byte)7;
-        private const byte FT_BITS_6 = (byte)6;
-        private const byte FT_BITS_5 = (byte)5;
+        private const byte FT_BITS_8 = 8;
+        private const byte FT_BITS_7 = 7;
+        private const byte FT_BITS_6 = 6;
+        private const byte FT_BITS_5 = 5;
 
-        private const byte FT_STOP_BITS_1 = (byte)0x00;
-        private const byte FT_STOP_BITS_1_5 = (byte)0x01;
-        private const byte FT_STOP_BITS_2 = (byte)0x02;
+        private const byte FT_STOP_BITS_1 = 0x00;
+        private const byte FT_STOP_BITS_1_5 = 0x01;
+        private const byte FT_STOP_BITS_2 = 0x02;
 
-        private const byte FT_PARITY_NONE = (byte)0x00;
-        private const byte FT_PARITY_ODD = (byte)0x01;
-        private const byte FT_PARITY_EVEN = (byte)0x02;
-        private const byte FT_PARITY_MARK = (byte)0x03;
-        private const byte FT_PARITY_SPACE = (byte)0x04;
+        private const byte FT_PARITY_NONE = 0x00;
+        private const byte FT_PARITY_ODD = 0x01;
+        private const byte FT_PARITY_EVEN = 0x02;
+        private const byte FT_PARITY_MARK = 0x03;
+        private const byte FT_PARITY_SPACE = 0x04;
 
         /// <summary>
         /// Upper limit for a received frame. calcCRC also clamps its length to MAX_BUFF_LEN-2 so
@@ -432,8 +432,8 @@ namespace Communication
 
                     // Read and write timeouts both equal Delay. Close later sleeps twice this
                     // value.
-                    IOPort.ReadTimeout = Convert.ToInt32(Delay);  //set timeout
-                    IOPort.WriteTimeout = Convert.ToInt32(Delay);
+                    IOPort.ReadTimeout = Delay;  //set timeout
+                    IOPort.WriteTimeout = Delay;
 
                     IOPort.Open();  //open IO-port
                 }

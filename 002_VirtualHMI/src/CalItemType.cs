@@ -5,9 +5,9 @@ namespace VirtualHMI
     /// </summary>
     public class CalItemType
     {
-        public const byte Yearly = (byte)1;
-        public const byte Monthly = (byte)2;
-        public const byte Weekly = (byte)3;
-        public const byte Daily = (byte)4;
+        public const byte Yearly = 1;
+        public const byte Monthly = 2;
+        public const byte Weekly = 3;
+        public const byte Daily = 4;
     }
 }

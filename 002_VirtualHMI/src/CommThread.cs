@@ -145,7 +145,7 @@ namespace VirtualHMI
                     if (!Connection.ComOpen(false))
                     {
                         this.ConnectionLog = "Can't connect to device!\nPlease check connection.";
-                        form.Invoke(update, new object[] { (bool)false });
+                        form.Invoke(update, new object[] { false });
                         abort = true;
                         return;
                     }
@@ -153,7 +153,7 @@ namespace VirtualHMI
                 catch (Exception e)
                 {
                     this.ConnectionLog = e.Message;
-                    form.Invoke(update, new object[] { (bool)false });
+                    form.Invoke(update, new object[] { false });
                     abort = true;
                     return;
                 }
@@ -206,7 +206,7 @@ namespace VirtualHMI
                         // first 0x00 or 0xFF.
                         for (j = 7; j < 18; j++)
                         {
-                            if (buff[j] == (char)0xff || buff[j] == (char)0)
+                            if (buff[j] == 0xff || buff[j] == 0)
                                 break;
                         }
                         connLog = encoding.GetString(buff, 7, j - 7);
@@ -217,7 +217,7 @@ namespace VirtualHMI
                     if (err >= 3)
                     {
                         this.ConnectionLog = "Communication error!";
-                        form.Invoke(update, new object[] { (bool)false });
+                        form.Invoke(update, new object[] { false });
                     }
                 }
                 comLog = "";
@@ -423,7 +423,7 @@ namespace VirtualHMI
                                     this.Menu.Add(mi1);
                                 }
                             }
-                            form.Invoke(update, new object[] { (bool)chg });
+                            form.Invoke(update, new object[] { chg });
                             // change is cleared only if the UI did not set it again during this
                             // pass.
                             if (change == chg)
@@ -511,7 +511,7 @@ namespace VirtualHMI
                                 this.Menu.Add(mi1);
                             }
 
-                            form.Invoke(update, new object[] { (bool)chg });
+                            form.Invoke(update, new object[] { chg });
                             if (change == chg)
                                 change = false;
                         }
@@ -636,7 +636,7 @@ namespace VirtualHMI
                                             Menu = new ArrayList();
                                             Menu.Add(newCmi);
                                         }
-                                        form.Invoke(update, new object[] { (bool)true });
+                                        form.Invoke(update, new object[] { true });
                                     }
                                     else if (isPass)
                                     {
@@ -644,7 +644,7 @@ namespace VirtualHMI
                                         MenuItem newCmi = MenuItem.Parse(buff, ref idx);
                                         Menu = new ArrayList();
                                         Menu.Add(newCmi);
-                                        form.Invoke(update, new object[] { (bool)true });
+                                        form.Invoke(update, new object[] { true });
                                     }
                                     else
                                         this.oldValue = cmi.GetValue();
@@ -675,7 +675,7 @@ namespace VirtualHMI
                                         mi.Update(buff, ref idx, false);
                                     }
                                 }
-                                form.Invoke(update, new object[] { (bool)rebuild });
+                                form.Invoke(update, new object[] { rebuild });
                                 if (change == chg)
                                     change = false;
                             }
@@ -764,7 +764,7 @@ namespace VirtualHMI
                                     }
                                 }
 
-                                form.Invoke(update, new object[] { (bool)chg });
+                                form.Invoke(update, new object[] { chg });
                                 if (change == chg)
                                     change = false;
                             }
@@ -787,7 +787,7 @@ namespace VirtualHMI
                     }
                     Log = comLog;
                     this.ConnectionLog = "Connected to " + connLog;
-                    form.Invoke(update, new object[] { (bool)false });
+                    form.Invoke(update, new object[] { false });
 
                     DateTime time = DateTime.Now;
                     // The wait runs in 10 ms steps so that writes queued by the UI go out within
@@ -982,7 +982,7 @@ namespace VirtualHMI
                     if (param < 3)
                     {
                         this.Log = "Communication error!";
-                        form.Invoke(update, new object[] { (bool)false });
+                        form.Invoke(update, new object[] { false });
                         isErr++;
                         error = true;
                     }
@@ -996,7 +996,7 @@ namespace VirtualHMI
                             case 0x04: Log = "Command not allowed"; break;
                             case 0x05: Log = "Out of range"; break;
                         }
-                        form.Invoke(update, new object[] { (bool)false });
+                        form.Invoke(update, new object[] { false });
                         isErr++;
                         error = true;
                     }
@@ -1038,7 +1038,7 @@ namespace VirtualHMI
                 if (param < 3)
                 {
                     this.Log = "Communication error!";
-                    form.Invoke(update, new object[] { (bool)false });
+                    form.Invoke(update, new object[] { false });
                     err++;
                     err_f = true;
                 }
@@ -1052,7 +1052,7 @@ namespace VirtualHMI
                         case 0x04: Log = "Command not allowed"; break;
                         case 0x05: Log = "Out of range"; break;
                     }
-                    form.Invoke(update, new object[] { (bool)false });
+                    form.Invoke(update, new object[] { false });
                     err++;
                     err_f = true;
                 }
@@ -1077,7 +1077,7 @@ namespace VirtualHMI
                     Menu.Clear();
                     MenuItem mi = MenuItem.Parse(buff2, ref i);
                     Menu.Add(mi);
-                    form.Invoke(update, new object[] { (bool)true });
+                    form.Invoke(update, new object[] { true });
                     this.change = false;
                 }
             }

@@ -358,7 +358,6 @@ namespace VirtualHMI
 			{
 				if(socket != null)
 				{
-					int t = Environment.TickCount;
 					try{
 						// This blocks for up to the ReceiveTimeout set in Open, and it overwrites
 						// endPointRemote with the sender's address, so replies go back to that
@@ -399,12 +398,12 @@ namespace VirtualHMI
 			{
 				// The CRC is stored low byte first; for example, a 5-byte read has 3 payload bytes
 				// followed by the checksum.
-				ushort c = calcCRC(buff ,(ushort)(resul-2));
+				ushort c = calcCRC(buff ,resul-2);
 				byte h = (byte)c;
 				byte l = (byte)(c>>8);
 				if((h != buff[resul-2])||(l != buff[resul-1]))
 					return 0;
-				return((uint)(resul -2));
+				return(resul -2);
 			}
 			return 0;
 		}
