@@ -161,7 +161,7 @@ namespace VirtualHMI
 
                 // One shared buffer holds both requests and replies; each Receive overwrites the
                 // request bytes.
-                buff = new byte[2048];
+                buff = new byte[Connection.MAX_BUFF_LEN];
 
                 //device info
                 while (true)
@@ -945,7 +945,7 @@ namespace VirtualHMI
         /// </summary>
         private void sendCom()
         {
-            byte[] buff = new byte[2048];
+            byte[] buff = new byte[Connection.MAX_BUFF_LEN];
             byte seq = 0;
 
             buff[0] = Communication.Configuration.Current.DeviceAddr;
@@ -964,7 +964,7 @@ namespace VirtualHMI
                 int isErr = 0;
 
                 bool error;
-                byte[] rec_buff = new byte[2048];
+                byte[] rec_buff = new byte[Connection.MAX_BUFF_LEN];
                 do
                 {
                     error = false;
@@ -1019,7 +1019,7 @@ namespace VirtualHMI
             int err = 0;
 
             bool err_f;
-            byte[] buff2 = new byte[2048];
+            byte[] buff2 = new byte[Connection.MAX_BUFF_LEN];
             do
             {
                 err_f = false;

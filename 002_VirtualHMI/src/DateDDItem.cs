@@ -19,7 +19,7 @@ namespace VirtualHMI
         public DateDDItem.UpdateDateDDItem UpdateItem;
 
         public DateDDItem(string n, byte d)
-            : base(134, 6)
+            : base(134, VisualType.None)
         {
             this.InitializeComponent();
             this.Dock = DockStyle.Top;

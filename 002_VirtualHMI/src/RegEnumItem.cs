@@ -20,7 +20,7 @@ namespace VirtualHMI
         public delegate void UpdateRegEnumItem(string val, bool ie);
         public UpdateRegEnumItem UpdateItem;
 
-        public RegEnumItem(string name, string regname, string val) : base(2, 3)
+        public RegEnumItem(string name, string regname, string val) : base(2, VisualType.Enums)
         {
             InitializeComponent();
             this.Dock = DockStyle.Top;

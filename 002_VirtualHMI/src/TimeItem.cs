@@ -24,7 +24,7 @@ public class TimeItem : MenuItem
 	public delegate void UpdateTimeItem(byte h, byte m, byte s);
 	public UpdateTimeItem UpdateItem;
 
-	public TimeItem(string n, byte h, byte m, byte s, byte type) : base(type, 6)
+	public TimeItem(string n, byte h, byte m, byte s, byte type) : base(type, VisualType.None)
 	{
 		InitializeComponent();
 
