@@ -73,7 +73,7 @@ namespace Communication
         /// it.
         /// </summary>
         private static Socket socket;
-        private static TcpListener myList;
+        private static TcpListener tcpListener;
         private static TcpClient tcpClient;
         /// <summary>
         /// Send and Receive in UDP and BACnet/IP modes use this endpoint. SetBACnetAddress,
@@ -174,9 +174,9 @@ namespace Communication
             foreach (NetworkInterface networkinterface in networkInterface)
             {
                 IPInterfaceProperties networkInterfaceProperties = networkinterface.GetIPProperties();
-                foreach (UnicastIPAddressInformation multicastIPAddressInformation in networkInterfaceProperties.UnicastAddresses)
+                foreach (UnicastIPAddressInformation unicastIPAddressInformation in networkInterfaceProperties.UnicastAddresses)
                 {
-                    if (multicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
+                    if (unicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
                         colInterface++;
                 }
             }
@@ -187,11 +187,11 @@ namespace Communication
             {
                 IPInterfaceProperties networkInterfaceProperties = networkinterface.GetIPProperties();
 
-                foreach (UnicastIPAddressInformation multicastIPAddressInformation in networkInterfaceProperties.UnicastAddresses)
+                foreach (UnicastIPAddressInformation unicastIPAddressInformation in networkInterfaceProperties.UnicastAddresses)
                 {
-                    if (multicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
+                    if (unicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        deviceFound[colInterface] = new EthernetHardware(multicastIPAddressInformation.Address.ToString(),
+                        deviceFound[colInterface] = new EthernetHardware(unicastIPAddressInformation.Address.ToString(),
                             networkinterface.Name, networkinterface.Description);
                         colInterface++;
                     }
@@ -463,21 +463,21 @@ namespace Communication
                     // Waits up to 5 s for one incoming connection and accepts only that one. If
                     // none arrives, the listener is stopped and false is returned.
                     case TCPUDPModeType.TCP_Server:  //TCP server
-                        myList = new TcpListener(IPAddress.Parse(localAddr), IPport);
+                        tcpListener = new TcpListener(IPAddress.Parse(localAddr), IPport);
                         // Start listening on the socket.
-                        myList.Start();
+                        tcpListener.Start();
                         int currentTick = Environment.TickCount;
                         // Busy-wait on Pending, so a CPU core stays busy for the whole wait.
-                        do { } while (!myList.Pending() && 
+                        do { } while (!tcpListener.Pending() && 
                             Environment.TickCount - currentTick < 5000);   //wait for 5 second   
                         currentTick = Environment.TickCount - currentTick;
-                        if (myList.Pending())
+                        if (tcpListener.Pending())
                         {  //received connection request
-                            socket = myList.AcceptSocket();
+                            socket = tcpListener.AcceptSocket();
                         }
                         else
                         {
-                            myList.Stop();  //cannot connect to remote device
+                            tcpListener.Stop();  //cannot connect to remote device
                             return false;
                         }
                         break;
@@ -558,9 +558,9 @@ namespace Communication
                 {
                     socket.Close();
                 }
-                if (myList != null)
+                if (tcpListener != null)
                 {
-                    myList.Stop();
+                    tcpListener.Stop();
                 }
                 if (tcpClient != null)
                 {
@@ -786,12 +786,12 @@ namespace Communication
             //check checksum and length
             if (tnum > 2 && tnum <= MAX_BUFF_LEN)
             {
-                UInt16 i = calcCRC(buff, (Int32)tnum - 2);
-                byte hi = (byte)i;
-                byte lo = (byte)(i >> 8);
+                UInt16 crc = calcCRC(buff, (Int32)tnum - 2);
+                byte lo = (byte)crc;
+                byte hi = (byte)(crc >> 8);
                 // The byte at tnum-2 must equal the low CRC byte and the byte at tnum-1 the high
                 // byte, matching the order Send writes.
-                if (hi != buff[tnum - 2] || lo != buff[tnum - 1])
+                if (lo != buff[tnum - 2] || hi != buff[tnum - 1])
                     return -(int)tnum;
                 return ((int)tnum - 2);
             }
@@ -973,10 +973,10 @@ namespace Communication
             //check checksum and length
             if (tnum > 2 && tnum <= MAX_BUFF_LEN)
             {
-                UInt16 i = calcCRC(buff, (Int32)tnum - 2);
-                byte hi = (byte)i;
-                byte lo = (byte)(i >> 8);
-                if (hi != buff[tnum - 2] || lo != buff[tnum - 1])
+                UInt16 crc = calcCRC(buff, (Int32)tnum - 2);
+                byte lo = (byte)crc;
+                byte hi = (byte)(crc >> 8);
+                if (lo != buff[tnum - 2] || hi != buff[tnum - 1])
                     return -(int)tnum;
                 return ((int)tnum - 2);
             }
@@ -1058,14 +1058,14 @@ namespace Communication
                         break;
                     case ComModeType.BACnetIP:
                         {
-                            byte[] temp_l = new byte[1500];
+                            byte[] BIPbuff = new byte[1500];
                             // The CRC-terminated frame, l bytes including the CRC, is wrapped in a
                             // private transfer addressed to BACnetAddr. The encoded length
                             // replaces l.
                             l = BACnetPrivateTransfer.EncodePrivateTransfer(BACnetAddr,
-                                buff, l, invokeId, ref temp_l);
+                                buff, l, invokeId, ref BIPbuff);
                             if (socket != null)
-                                socket.SendTo(temp_l, l, SocketFlags.None, endPointRemote);
+                                socket.SendTo(BIPbuff, l, SocketFlags.None, endPointRemote);
                         }
                         break;
                 }

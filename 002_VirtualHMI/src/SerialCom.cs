@@ -74,7 +74,7 @@ namespace VirtualHMI
 		static bool IsServer;
 		//tcp / udp
 		static private Socket socket;
-		static private TcpListener myList;
+		static private TcpListener tcpListener;
 		static private TcpClient tcpClient;
 		static private EndPoint endPointRemote;
 		
@@ -144,22 +144,22 @@ namespace VirtualHMI
 				if(IsServer)
 				{
 					try{
-						myList = new TcpListener(Dns.GetHostAddresses(localAddr)[0],IPport);
+						tcpListener = new TcpListener(Dns.GetHostAddresses(localAddr)[0],IPport);
 							
-						myList.Start();
+						tcpListener.Start();
 						// Waits at most 5000 ms for a client, busy-polling Pending, and returns
 						// false if nobody connects.
 						int i = Environment.TickCount;
 						do{
-						}while(!myList.Pending()&&((Environment.TickCount - i)<5000));
+						}while(!tcpListener.Pending()&&((Environment.TickCount - i)<5000));
 						i = Environment.TickCount - i;
-						if(myList.Pending())
+						if(tcpListener.Pending())
 						{
-							socket = myList.AcceptSocket();
+							socket = tcpListener.AcceptSocket();
 						}
 						else
 						{
-							myList.Stop();
+							tcpListener.Stop();
 							return false;
 						}
 					}
@@ -239,9 +239,9 @@ namespace VirtualHMI
 					{
 						socket.Close();
 					}
-					if(myList != null)
+					if(tcpListener != null)
 					{
-						myList.Stop();
+						tcpListener.Stop();
 					}
 					if(tcpClient != null)
 					{
@@ -398,10 +398,10 @@ namespace VirtualHMI
 			{
 				// The CRC is stored low byte first; for example, a 5-byte read has 3 payload bytes
 				// followed by the checksum.
-				ushort c = calcCRC(buff ,resul-2);
-				byte h = (byte)c;
-				byte l = (byte)(c>>8);
-				if((h != buff[resul-2])||(l != buff[resul-1]))
+				ushort crc = calcCRC(buff ,resul-2);
+				byte lo = (byte)crc;
+				byte hi = (byte)(crc>>8);
+				if((lo != buff[resul-2])||(hi != buff[resul-1]))
 					return 0;
 				return(resul -2);
 			}

@@ -37,10 +37,10 @@ public class TimeItem : MenuItem
 	public override bool Update(byte[] buff, ref int index, bool ie)
 	{
 		// The top bit is ignored. Kinds 3 and 7 are accepted, and kind 0 only when type is 1.
-		byte pom = (byte)(buff[index] & 0x7F);
-		if(	(pom != 3)&&
-			(pom != 7)&&
-			((pom != 0)||(type!=1))
+		byte kind = (byte)(buff[index] & 0x7F);
+		if(	(kind != 3)&&
+			(kind != 7)&&
+			((kind != 0)||(type!=1))
 			) return false;
 	
 		index+=1;
