@@ -15,7 +15,7 @@ using MenuItem = VirtualHMI.MenuItem;
 namespace Tests
 {
     /// <summary>
-    /// The program's jobs (P1-P13): MainForm as Program starts it, with its CommThread polling the
+    /// The program's jobs: MainForm as Program starts it, with its CommThread polling the
     /// controller stand-in over TCP, used through the window's controls and rows.
     /// </summary>
     public class ProgramTests : IDisposable
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P1_P12_SettingsAreReadAtStartAndWrittenBackOnClose()
+        public void SettingsAreReadAtStartAndWrittenBackOnClose()
         {
             File.Delete("VirtualHMI.cnf");
             Open();
@@ -169,7 +169,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P2_P3_P13_ConnectBrowseAndStop()
+        public void ConnectBrowseAndStop()
         {
             Start();
             Assert.Equal("Connected to STANDIN 1 ver:2.5 date:13-12-26", Text("labelConnection"));
@@ -193,7 +193,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P2_NothingAnsweringShowsTheCodesErrorText()
+        public void NothingAnsweringShowsTheCodesErrorText()
         {
             Communication.Configuration.Current.DeviceAddr = 5;
             Communication.Configuration.writeConfiguration("Communication.cnf");
@@ -203,7 +203,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P4_LiveValueChangesWithoutRebuildingTheList()
+        public void LiveValueChangesWithoutRebuildingTheList()
         {
             Start();
             MenuItem counter = Row("Counter");
@@ -213,7 +213,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P5_EditEachKindAndARefusedValue()
+        public void EditEachKindAndARefusedValue()
         {
             Start();
             DoubleClick(Row("Settings"));
@@ -244,7 +244,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P6_ChangeImmediatelyWritesAtOnceAndBackRestores()
+        public void ChangeImmediatelyWritesAtOnceAndBackRestores()
         {
             Start();
             Ui(() => Find<CheckBox>(form, "checkBoxImmediately").Checked = true);
@@ -290,7 +290,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P7_PasswordAsksAgainUntilRight()
+        public void PasswordAsksAgainUntilRight()
         {
             Start();
             DoubleClick(Row("Settings"));
@@ -319,7 +319,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P8_AlarmsActionAndHistory()
+        public void AlarmsActionAndHistory()
         {
             Start();
             Assert.True(Wait(() => Text("labelLog") == "HARD ALARM!!!"));
@@ -339,7 +339,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P9_P10_P12_TemperatureLogsAndSimpleCodes()
+        public void TemperatureLogsAndSimpleCodes()
         {
             Start();
             Ui(() => Find<NumericUpDown>(form, "numericUpDownTemperature").Value = 30.5m);
@@ -356,7 +356,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P11_DeviceAddressTalksToTheOtherDevice()
+        public void DeviceAddressTalksToTheOtherDevice()
         {
             Start();
             MenuItem settings = Row("Settings");

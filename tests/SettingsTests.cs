@@ -12,7 +12,7 @@ using static Tests.Harness;
 namespace Tests
 {
     /// <summary>
-    /// The connection settings dialog (P14, P15) as MainForm's Settings button opens it.
+    /// The connection settings dialog as MainForm's Settings button opens it.
     /// </summary>
     public class SettingsTests : IDisposable
     {
@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P14_SettingsReachTheFileAndComOpen()
+        public void SettingsReachTheFileAndComOpen()
         {
             SettingsForm dialog = OpenSettings();
             Assert.True(Ui(() => Find<ComboBox>(dialog, "comboBoxSerialPort").Items.Cast<string>()
@@ -92,7 +92,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P15_FindListsTheDeviceKeepsItsMarkAndComOpenUsesIt()
+        public void FindListsTheDeviceKeepsItsMarkAndComOpenUsesIt()
         {
             SettingsForm dialog = OpenSettings();
             Set(dialog, "comboBoxLocalAddr", "127.0.0.1");
@@ -111,7 +111,7 @@ namespace Tests
             Assert.True(Wait(() => Ui(() => !dialog.Visible)));
             Assert.True(Configuration.Current.Devices.Single().Marked);
 
-            Ui(() => Find<Button>(form, "buttonStart").PerformClick());   // L7 from the window
+            Ui(() => Find<Button>(form, "buttonStart").PerformClick());   // BACnet/IP from the window
             Assert.True(Wait(() => Ui(() => Find<Label>(form, "labelConnection").Text) == "Connected to STANDIN 1 ver:2.5 date:13-12-26"));
         }
     }

@@ -10,7 +10,7 @@ using static Tests.Harness;
 namespace Tests
 {
     /// <summary>
-    /// Each link kind (L1-L3, L5-L8) through Connection, as CommThread opens it, to the controller
+    /// Each link kind through Connection, as CommThread opens it, to the controller
     /// stand-in: identification is asked and its 18-byte answer read.
     /// </summary>
     public class StandInLinkTests : IDisposable
@@ -57,7 +57,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L1_L8_SerialOnANamedPortAtTheSpeedAskedFor()
+        public void SerialOnANamedPortAtTheSpeedAskedFor()
         {
             Line("/dev/ttyS9");
             Configuration.Current.SerialPort = "/dev/ttyS9";
@@ -70,7 +70,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L2_AutodetectFindsThePortAndSavesIt()
+        public void AutodetectFindsThePortAndSavesIt()
         {
             Line("/dev/ttyS9");
             Assert.Contains("/dev/ttyS9", Connection.GetAvailablePorts());
@@ -82,7 +82,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L3_UsbThroughTheFtdiDriver()
+        public void UsbThroughTheFtdiDriver()
         {
             Line("/tmp/hmi-ftdi");
             Environment.SetEnvironmentVariable("FTD2XX_PORT", "/tmp/hmi-ftdi");
@@ -96,7 +96,7 @@ namespace Tests
         [InlineData(ComModeType.TCPUDP, TCPUDPModeType.UDP, "")]
         [InlineData(ComModeType.TCPUDP, TCPUDPModeType.UDP, "--header")]
         [InlineData(ComModeType.BACnetIP, TCPUDPModeType.UDP, "")]
-        public void L5_L6_L7_NetworkLinks(ComModeType mode, TCPUDPModeType tcpudp, string header)
+        public void NetworkLinks(ComModeType mode, TCPUDPModeType tcpudp, string header)
         {
             Process udp = Device("1 --udp " + (Port + 2) + " --bacnet " + (Port + 3) + " --host 127.0.0.2 " + header);
             try
