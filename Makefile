@@ -2,7 +2,7 @@
 # make run: starts the controller stand-in on loopback and the program (see README.md).
 XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 MONO_ENV = MONO_IOMAP=all LD_PRELOAD=$(CURDIR)/stubs/serial/libptyserial.so
-OUT = 002_VirtualHMI/bin/Debug/net48
+OUT = VirtualHMI/bin/Debug/net48
 
 build: stubs/serial/libptyserial.so stubs/ftd2xx/libFTD2XX.so
 	dotnet build tests/Tests.csproj

@@ -2,7 +2,7 @@
 """Stand-in for the controller (a hardware device, not on these machines).
 
 It answers the frames of shared/protocol.md with the record layouts written in
-002_VirtualHMI/src/MenuItem.cs, from values it holds and changes: identification,
+VirtualHMI/src/MenuItem.cs, from values it holds and changes: identification,
 temperature writes, alarm state, a menu tree (a submenu, a menu sent in two parts,
 fixed point, decimal and hex registers with limits, an enum, a time, a day and an
 item behind the password 1234, whose prompt answers a read or a write until the
