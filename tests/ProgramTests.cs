@@ -132,7 +132,7 @@ namespace Tests
             }
         }
 
-        public static void Crc(byte[] buff, int l)
+        internal static void Crc(byte[] buff, int l)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < l; i++)

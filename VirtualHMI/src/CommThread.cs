@@ -126,7 +126,6 @@ namespace VirtualHMI
             int err;
             bool isErr;
 
-            int ret;
             int param;
             byte[] buff;
             byte seq;
